@@ -31,14 +31,14 @@ namespace Plugins.Socket
             var timer = new System.Timers.Timer
             {
                 AutoReset = true,
-                Interval = (int)TimeSpan.FromMinutes(5).TotalMilliseconds
+                Interval = TimeSpan.FromMinutes(5).TotalMilliseconds
             };
             timer.Elapsed += this.OnTimer;
             timer.Start();
             this.Start();
         }
 
-        public static ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetDocument(string processName, int processId)
+        public static DocumentInfo GetDocument(string processName, int processId)
         {
             BrowserMessage document = GetBrowserMessage(processName, processId);
 
@@ -151,7 +151,7 @@ namespace Plugins.Socket
             {
                 try
                 {
-                    _server = new WebSocketServer($"ws://127.0.0.1:" + (START_PORT + i));
+                    _server = new WebSocketServer("ws://127.0.0.1:" + (START_PORT + i));
                     _server.Log.Level = LogLevel.Error;
                     _server.Log.Output = (e, s) => ApplicationLog.WriteError(new Exception(e.ToString()));
                     _server.AddWebSocketService<DocumentExtension>("/ManicTimeOfficeExtension");
