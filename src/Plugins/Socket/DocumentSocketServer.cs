@@ -56,17 +56,17 @@ namespace Plugins.Socket
             }
 
             var documentType = e.DocumentType;
-            var url = e.DocumentName ?? UrlAsString(e.Document, documentType);
+            var documentName = e.DocumentName ?? UrlAsString(e.Document, documentType);
 
-            if (url == null)
+            if (documentName == null)
                 return null;
 
-            String documentName = e.DocumentGroup ?? UrlAsHost(url, documentType);
+            String documentGroupName = e.DocumentGroup ?? UrlAsHost(documentName, documentType);
 
             return new DocumentInfo()
             {
-                DocumentGroupName = documentName,
-                DocumentName = url,
+                DocumentGroupName = documentGroupName,
+                DocumentName = documentName,
                 DocumentType = documentType,
                 Title = e.Title
             };
